@@ -1,10 +1,10 @@
+using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Windows.Media.Imaging;
-using Lupa.Abstractions;
 
 namespace Lupa.Services;
 
@@ -83,7 +83,7 @@ public sealed class GatewayAnswerService : IAnswerService
                     "Выйди из аккаунта и войди заново. Если не поможет — напиши в поддержку @cyvodor."),
                 HttpStatusCode.TooManyRequests => new AnswerException(
                     "Лимит на сегодня закончился",
-                    "", outOfQuota: true),
+                    "", isLimit: true),
                 HttpStatusCode.ServiceUnavailable => new AnswerException(
                     "Лупа сейчас очень занята",
                     "Много вопросов одновременно. Подожди минуту и отправь ещё раз — вопрос не списан."),
