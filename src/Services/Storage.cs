@@ -34,5 +34,11 @@ public static class Storage
         File.WriteAllText(Path.Combine(Folder, file), JsonSerializer.Serialize(value, Json));
     }
 
-    public static void Delete(string file) => File.Delete(Path.Combine(Folder, file));
+    public static void Delete(string file)
+    {
+        var path = Path.Combine(Folder, file);
+        // File.Delete throws when the folder itself is missing.
+        if (File.Exists(path))
+            File.Delete(path);
+    }
 }
