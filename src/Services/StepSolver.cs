@@ -93,16 +93,18 @@ public static class StepSolver
         if (d > 0)
         {
             var root = Math.Sqrt(d);
+            var (x1, x2) = ((-b + root) / (2 * a), (-b - root) / (2 * a));
             lines.Add("D > 0 — два корня");
-            lines.Add($"x₁ = (−b + √D) / 2a = ({N(-b)} + {N(root)}) / {Paren(2 * a)} = {N((-b + root) / (2 * a))}");
-            lines.Add($"x₂ = (−b − √D) / 2a = ({N(-b)} − {N(root)}) / {Paren(2 * a)} = {N((-b - root) / (2 * a))}");
-            lines.Add($"**Ответ: x₁ = {N((-b + root) / (2 * a))}, x₂ = {N((-b - root) / (2 * a))}**");
+            lines.Add($"x₁ = (−b + √D) / 2a = ({N(-b)} + {N(root)}) / {Paren(2 * a)} = {N(x1)}");
+            lines.Add($"x₂ = (−b − √D) / 2a = ({N(-b)} − {N(root)}) / {Paren(2 * a)} = {N(x2)}");
+            lines.Add($"**Ответ: x₁ = {N(x1)}, x₂ = {N(x2)}**");
         }
         else if (d == 0)
         {
             lines.Add("D = 0 — один корень");
-            lines.Add($"x = −b / 2a = {N(-b)} / {Paren(2 * a)} = {N(-b / (2 * a))}");
-            lines.Add($"**Ответ: x = {N(-b / (2 * a))}**");
+            var x = -b / (2 * a);
+            lines.Add($"x = −b / 2a = {N(-b)} / {Paren(2 * a)} = {N(x)}");
+            lines.Add($"**Ответ: x = {N(x)}**");
         }
         else
         {
