@@ -141,13 +141,14 @@ public sealed class AccountService
             if (!force && _token is { } cached
                 && cached.Expires - TokenMargin > DateTimeOffset.UtcNow)
                 return cached.Token;
-            _token = await Call(key => _api.TokenAsync(key));
+            // Kept in a local too: a refresh that ends the session clears _token.
+            var token = _token = await Call(key => _api.TokenAsync(key));
 
             // The key carries the current plan; if it differs from the account's, refresh the account.
-            var plan = _token.Plan;
+            var plan = token.Plan;
             if (plan is not null && Current is { } account && account.PlanId != plan)
                 await RefreshAsync();
-            return _token.Token;
+            return token.Token;
         }
         finally
         {

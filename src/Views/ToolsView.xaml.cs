@@ -276,9 +276,11 @@ public partial class ToolsView : UserControl
                 break;
             case "negate":
                 // Negate is a toggle. Empty gives "−", "5" gives "−(5)", and "−(5)" unwraps back
-                // to "5".
+                // to "5". "−(2)+(3)" is wrapped instead, as its first bracket closes before the end.
                 _expression = _expression.Length == 0 ? "−"
-                    : _expression.StartsWith("−(") && _expression.EndsWith(")") ? _expression[2..^1]
+                    : _expression.StartsWith("−(") && _expression.EndsWith(")")
+                        && _expression[2..^1].Aggregate(0, (depth, c) => depth < 0 ? depth : depth + (c == '(' ? 1 : c == ')' ? -1 : 0)) >= 0
+                        ? _expression[2..^1]
                     : $"−({_expression})";
                 break;
             case "equals":
