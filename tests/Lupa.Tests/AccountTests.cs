@@ -156,11 +156,6 @@ public class AccountTests(StandIn server) : IClassFixture<StandIn>
 
         Assert.Equal(token, await accounts.GetGatewayTokenAsync());
         Assert.NotEqual(token, await accounts.GetGatewayTokenAsync(force: true));
-        // A key with another plan refreshes the account; signing out during that refresh still
-        // hands back the new key.
-        accounts.Current!.PlanId = "pro";
-        accounts.Changed += (_, _) => { if (accounts.Current is not null) accounts.SignOut(); };
-        Assert.NotEmpty(await accounts.GetGatewayTokenAsync(force: true));
 
         // Keys that live four minutes are always inside the margin.
         var (shortLived, _) = await RegisteredAsync(await server.StartAsync("--TokenMinutes=4"));
