@@ -124,10 +124,7 @@ public sealed class AppSettings
         }
     }
 
-    /// <summary>
-    /// Same value as DefaultOpacity.
-    /// </summary>
-    public double Opacity { get; set; } = 0.88;
+    public double Opacity { get; set; } = DefaultOpacity;
 
     public double TextScale { get; set; } = 1;
 
