@@ -49,7 +49,7 @@ public sealed class AccountService
     /// <summary>
     /// Stays true only while the old accounts file exists.
     /// </summary>
-    public static bool HadLocalAccounts => File.Exists(System.IO.Path.Combine(Storage.Folder, LegacyAccountsFile));
+    public static bool HadLocalAccounts => File.Exists(Path.Combine(Storage.Folder, LegacyAccountsFile));
 
     public async Task SignInWithPasswordAsync(string email, string password)
     {
@@ -269,8 +269,8 @@ public sealed class AccountService
             .FirstOrDefault(a => string.Equals(a.Email, user.Email, StringComparison.OrdinalIgnoreCase));
         if (old?.Id is null)
             return;
-        var from = System.IO.Path.Combine(Storage.Folder, ChatStore.FileFor(old.Id));
-        var to = System.IO.Path.Combine(Storage.Folder, ChatStore.FileFor(user.Id.ToString()));
+        var from = Path.Combine(Storage.Folder, ChatStore.FileFor(old.Id));
+        var to = Path.Combine(Storage.Folder, ChatStore.FileFor(user.Id.ToString()));
         // Never overwrites history that the server account already has. Because this is a move,
         // only the first matching sign-in migrates.
         if (File.Exists(from) && !File.Exists(to))

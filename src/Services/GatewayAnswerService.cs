@@ -4,6 +4,8 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Windows;
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
 namespace Lupa.Services;
@@ -181,25 +183,25 @@ public sealed class GatewayAnswerService : IAnswerService
         // 1280×720, while 800×600 keeps scale 1.0.
         var scale = Math.Min(1.0, MaxImageSide / (double)Math.Max(image.PixelWidth, image.PixelHeight));
         BitmapSource sized = scale < 1.0
-            ? new TransformedBitmap(image, new System.Windows.Media.ScaleTransform(scale, scale))
+            ? new TransformedBitmap(image, new ScaleTransform(scale, scale))
             : image;
 
         // JPEG has no alpha, and transparency would encode as black.
         // Flatten onto white so the model never sees a black background.
-        if (sized.Format != System.Windows.Media.PixelFormats.Bgr24
-            && sized.Format != System.Windows.Media.PixelFormats.Bgr32)
+        if (sized.Format != PixelFormats.Bgr24
+            && sized.Format != PixelFormats.Bgr32)
         {
-            var flat = new System.Windows.Media.DrawingVisual();
+            var flat = new DrawingVisual();
             using (var dc = flat.RenderOpen())
             {
-                var rect = new System.Windows.Rect(0, 0, sized.PixelWidth, sized.PixelHeight);
-                dc.DrawRectangle(System.Windows.Media.Brushes.White, null, rect);
+                var rect = new Rect(0, 0, sized.PixelWidth, sized.PixelHeight);
+                dc.DrawRectangle(Brushes.White, null, rect);
                 dc.DrawImage(sized, rect);
             }
             // At 96 DPI one drawing unit is one pixel, so the rect drawn above fills the bitmap
             // exactly.
-            var target = new System.Windows.Media.Imaging.RenderTargetBitmap(
-                sized.PixelWidth, sized.PixelHeight, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+            var target = new RenderTargetBitmap(
+                sized.PixelWidth, sized.PixelHeight, 96, 96, PixelFormats.Pbgra32);
             target.Render(flat);
             sized = target;
         }

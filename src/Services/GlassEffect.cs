@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
-using WpfMedia = System.Windows.Media;
 
 namespace Lupa.Services;
 
@@ -37,8 +36,7 @@ public static class GlassEffect
 
     public static void SetBlur(Window window, bool isEnabled)
     {
-        var helper = new WindowInteropHelper(window);
-        var handle = helper.Handle;
+        var handle = new WindowInteropHelper(window).Handle;
         // The handle exists only once the window's source is created. Before that, the call does
         // nothing.
         if (handle == nint.Zero) return;

@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using System.Windows.Media.Animation;
 using Lupa.Services;
 
@@ -117,7 +118,7 @@ public partial class LoginView : UserControl
 
     // ---------------- run / feedback ----------------
 
-    private async System.Threading.Tasks.Task RunAsync(Button button, Func<System.Threading.Tasks.Task> action)
+    private async Task RunAsync(Button button, Func<Task> action)
     {
         // Enter and the button can both start a request; this flag drops any second request until
         // the first one finishes.
@@ -163,7 +164,7 @@ public partial class LoginView : UserControl
 
     private static void Shake(FrameworkElement element)
     {
-        var transform = new System.Windows.Media.TranslateTransform();
+        var transform = new TranslateTransform();
         // A new transform each time replaces the old one, so a repeated shake starts from rest.
         element.RenderTransform = transform;
         var animation = new DoubleAnimationUsingKeyFrames
@@ -181,6 +182,6 @@ public partial class LoginView : UserControl
                 offset, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(time))));
         }
 
-        transform.BeginAnimation(System.Windows.Media.TranslateTransform.XProperty, animation);
+        transform.BeginAnimation(TranslateTransform.XProperty, animation);
     }
 }

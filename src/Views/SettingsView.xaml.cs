@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Media.Animation;
 using Lupa.Models;
 using Lupa.Services;
 
@@ -101,19 +102,17 @@ public partial class SettingsView : UserControl
     private void Animate(bool isIn, Action? done = null)
     {
         TimeSpan dur = TimeSpan.FromMilliseconds(isIn ? 300 : 180);
-        System.Windows.Media.Animation.IEasingFunction ease = isIn
-            ? new System.Windows.Media.Animation.BackEase
-              { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut, Amplitude = 0.25 }
-            : new System.Windows.Media.Animation.CubicEase
-              { EasingMode = System.Windows.Media.Animation.EasingMode.EaseIn };
+        IEasingFunction ease = isIn
+            ? new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = 0.25 }
+            : new CubicEase { EasingMode = EasingMode.EaseIn };
 
         // Zooms in from 94% when opening and shrinks to 96% when closing.
         double from = isIn ? 0.94 : 1.0, to = isIn ? 1.0 : 0.96;
 
-        Backdrop.BeginAnimation(OpacityProperty, new System.Windows.Media.Animation.DoubleAnimation(
+        Backdrop.BeginAnimation(OpacityProperty, new DoubleAnimation(
             isIn ? 0 : 1, isIn ? 1 : 0, TimeSpan.FromMilliseconds(isIn ? 220 : 180)));
 
-        var alpha = new System.Windows.Media.Animation.DoubleAnimation(
+        var alpha = new DoubleAnimation(
             isIn ? 0 : 1, isIn ? 1 : 0, dur);
         // Completion is tied to the panel fade, so the view collapses only after the fade-out
         // ends.
@@ -121,9 +120,9 @@ public partial class SettingsView : UserControl
         Panel.BeginAnimation(OpacityProperty, alpha);
 
         PanelScale.BeginAnimation(ScaleTransform.ScaleXProperty,
-            new System.Windows.Media.Animation.DoubleAnimation(from, to, dur) { EasingFunction = ease });
+            new DoubleAnimation(from, to, dur) { EasingFunction = ease });
         PanelScale.BeginAnimation(ScaleTransform.ScaleYProperty,
-            new System.Windows.Media.Animation.DoubleAnimation(from, to, dur) { EasingFunction = ease });
+            new DoubleAnimation(from, to, dur) { EasingFunction = ease });
     }
 
     private void Tab_Checked(object sender, RoutedEventArgs e)

@@ -5,8 +5,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using Lupa.Services;
-using FontWeights = System.Windows.FontWeights;
-using HorizontalAlignment = System.Windows.HorizontalAlignment;
 
 namespace Lupa.Views;
 
