@@ -149,8 +149,8 @@ public partial class SettingsView : UserControl
     /// <summary>Сменили тему в Приложении — перерисовать тариф.</summary>
     public void RefreshTheme()
     {
-        // Plan cards take brushes through B once, when they are built, so they do not follow a
-        // theme change until rebuilt.
+        // Plan cards take brushes through ThemeBrush once, when they are built, so they do not
+        // follow a theme change until rebuilt.
         if (Visibility == Visibility.Visible && _accounts?.Current is not null)
             RefreshPlan();
     }
@@ -162,7 +162,7 @@ public partial class SettingsView : UserControl
     /// <summary>
     /// The cast throws if the key is missing or is not a Brush.
     /// </summary>
-    private static Brush B(string key) => (Brush)Application.Current.Resources[key];
+    private static Brush ThemeBrush(string key) => (Brush)Application.Current.Resources[key];
 
     private void Refresh()
     {
@@ -253,7 +253,7 @@ public partial class SettingsView : UserControl
         }
     }
 
-    /// <summary>Вызывается из МейнВиндоу, когда хоткей перерегистрировался или не смог.</summary>
+    /// <summary>Вызывается из MainWindow, когда хоткей перерегистрировался или не смог.</summary>
     public void ShowHotkeyResult(bool isOk, string name)
     {
         ShowMessage(HotkeyMessage, isOk
@@ -310,12 +310,12 @@ public partial class SettingsView : UserControl
         {
             var badge = new Border
             {
-                Background = B("AccentBrush"), CornerRadius = new CornerRadius(8),
+                Background = ThemeBrush("AccentBrush"), CornerRadius = new CornerRadius(8),
                 Padding = new Thickness(8, 2, 8, 3), VerticalAlignment = VerticalAlignment.Center,
                 Child = new TextBlock
                 {
                     Text = "Популярный", FontSize = 11, FontWeight = FontWeights.SemiBold,
-                    Foreground = B("OnAccentBrush")
+                    Foreground = ThemeBrush("OnAccentBrush")
                 }
             };
             Grid.SetColumn(badge, 1);
@@ -326,11 +326,11 @@ public partial class SettingsView : UserControl
         stack.Children.Add(new TextBlock
         {
             Text = plan.PriceText, FontSize = 24, FontWeight = FontWeights.SemiBold,
-            Foreground = B("AccentTextBrush"), Margin = new Thickness(0, 6, 0, 2)
+            Foreground = ThemeBrush("AccentTextBrush"), Margin = new Thickness(0, 6, 0, 2)
         });
         stack.Children.Add(new TextBlock
         {
-            Text = plan.Tagline, FontSize = 12.5, Foreground = B("Text2Brush"),
+            Text = plan.Tagline, FontSize = 12.5, Foreground = ThemeBrush("Text2Brush"),
             TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 10)
         });
 
@@ -341,7 +341,7 @@ public partial class SettingsView : UserControl
             {
                 Style = (Style)Application.Current.Resources["Icon"],
                 Tag = Application.Current.Resources["IcoSolve"],
-                Foreground = B("SuccessBrush"), Width = 14, Height = 14
+                Foreground = ThemeBrush("SuccessBrush"), Width = 14, Height = 14
             });
             row.Children.Add(new TextBlock { Text = feature, FontSize = 13, Margin = new Thickness(8, 0, 0, 0) });
             stack.Children.Add(row);
@@ -358,8 +358,8 @@ public partial class SettingsView : UserControl
 
         return new Border
         {
-            Background = isCurrent ? B("ChipCheckedBrush") : B("CardBrush"),
-            BorderBrush = isCurrent || plan.IsPopular ? B("AccentStrokeBrush") : B("StrokeBrush"),
+            Background = isCurrent ? ThemeBrush("ChipCheckedBrush") : ThemeBrush("CardBrush"),
+            BorderBrush = isCurrent || plan.IsPopular ? ThemeBrush("AccentStrokeBrush") : ThemeBrush("StrokeBrush"),
             BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(14),
             Padding = new Thickness(16, 14, 16, 14), Margin = new Thickness(6, 0, 6, 12),
             Child = stack
@@ -499,7 +499,7 @@ public partial class SettingsView : UserControl
         SettingsChanged?.Invoke(this, EventArgs.Empty);
     }
 
-    /// <summary>Смена хоткея через МейнВиндоу; true — если новую комбинацию удалось зарегистрировать.</summary>
+    /// <summary>Смена хоткея через MainWindow; true — если новую комбинацию удалось зарегистрировать.</summary>
     public Func<HotkeyPreset, bool>? ChangeHotkey { get; set; }
 
     public event EventHandler? HistoryCleared;
