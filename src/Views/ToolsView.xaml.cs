@@ -43,7 +43,7 @@ public partial class ToolsView : UserControl
         (",", ",", "digit"), ("±", "negate", "fn"), ("+", "+", "op"), ("=", "equals", "equals"),
     ];
 
-    private readonly List<(string, string)> _history = [];
+    private readonly List<(string Expression, string Result)> _history = [];
     private string _expression = "";
     private bool _isNarrow;
     /// <summary>
@@ -329,7 +329,7 @@ public partial class ToolsView : UserControl
             _expression = result.Replace(" ", "");
             UpdateCalc();
             // В строке выражения остаётся вычисленное выражение со знаком «равно».
-            CalcExpression.Text = _history[0].Item1 + " =";
+            CalcExpression.Text = _history[0].Expression + " =";
             Pulse(CalcResult);
             RenderHistory();
         }
